@@ -296,7 +296,7 @@ namespace WelbeVel
                     return;
                 }
 
-                ma.getSinoMcuId();
+                ma.getCydebexMcuId();
                 if (ma.mcuIdNum == 0)
                 {
                     Util.msg("成功进入自举模式，但没读到MCU ID.", "提示");
@@ -321,7 +321,7 @@ namespace WelbeVel
                     }
                     else
                     {
-                        ma.getSinoMcuId();
+                        ma.getCydebexMcuId();
                         // If no ID is read here the window stays open with no message.
                         if (ma.mcuIdNum != 0)
                         {

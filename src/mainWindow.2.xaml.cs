@@ -60,7 +60,6 @@ namespace WelbeVel
             chgLog.Show();
         }
 
-        public ILog log = LogManager.GetLogger("MainWindow");
         public MainWindow()
         {
             InitializeComponent();
@@ -272,7 +271,7 @@ namespace WelbeVel
                 File.Delete(SystemCfg.ProjectCfgFile);
             }
             CfgYamlFile fi = new CfgYamlFile(SystemCfg.ProjectCfgFile);
-            fi.Save(fi.Load(), forceSave: true);
+            fi.Save(fi.Load(), showMsg: true);
         }
 
         private void openProjectCfg_click(object sender, RoutedEventArgs e)
