@@ -162,7 +162,7 @@ namespace WelbeVel
             var dataBuf = PageExport.mergeDataDictToBytes(dataDict, 0xff);
             dataDict.Clear();
             dataDict[startAddr] = dataBuf;
-            if (dataDict == null)
+            if (dataBuf == null)
             {
                 return;
             }

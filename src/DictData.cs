@@ -159,6 +159,8 @@ namespace WelbeVel
             startAddresses.Sort();
 
             var ret = new List<string>();
+            // Reset so the file begins with its own extended address record.
+            PageExport.previousHex386Str = "";
             using (StreamWriter sw = new StreamWriter(fileName))
             {
                 foreach (uint startAddr in startAddresses)

@@ -108,9 +108,8 @@ namespace WelbeVel {
 
         private void btnStartBurn_click(object sender, RoutedEventArgs e) {
             ma.actionBtn = btnStartBurn;
-            // Erase-all is refused when any zone is write-protected, but only with Main Flash and
-            // verify both selected.
-            if (rbMainFlash.IsChecked == true && btnCompareYes.IsChecked == true && SelectedEraseMode == 0) {
+            // Erase-all of Main Flash is refused when any zone is write-protected.
+            if (rbMainFlash.IsChecked == true && SelectedEraseMode == 0) {
                 if (ma.writeProtectedZones.Length > 0) {
                     msg("有写保护区，无法全擦");
                     return;

@@ -82,10 +82,10 @@ namespace WelbeVel
 			// ma的产品型号和保存的型号一致，才显示
 			if (ma.spChat != null && ma.spChat.sPort != null && ma.mcuProductIdStr.ToUpper() == selectedProductId)
 			{
-				tbFlashObrOptionValue.Text = "读值: " + Util.str2X9(ma.readMemory(Util.uint2AddrFourBytes(ma.chipCfg.flashObrOption), 4, Endian.Big), true);
-				tbFlashObrRegisterValue.Text = "读值: " + Util.str2X9(ma.readMemory(Util.uint2AddrFourBytes(ma.chipCfg.flashObrRegister), 4, Endian.Big), true);
-				tbFlashWrprOptionValue.Text = "读值: " + Util.str2X9(ma.readMemory(Util.uint2AddrFourBytes(ma.chipCfg.flashWrprOption), 4, Endian.Big), true);
-				tbFlashWrprRegisterValue.Text = "读值: " + Util.str2X9(ma.readMemory(Util.uint2AddrFourBytes(ma.chipCfg.flashWrprRegister), 4, Endian.Big), true);
+				tbFlashObrOptionValue.Text = "读值: " + Util.str2X9(ma.readMemory(Util.uint2AddrFourBytes(ma.chipCfg.flashObrOption), 4, Endian.Little), true);
+				tbFlashObrRegisterValue.Text = "读值: " + Util.str2X9(ma.readMemory(Util.uint2AddrFourBytes(ma.chipCfg.flashObrRegister), 4, Endian.Little), true);
+				tbFlashWrprOptionValue.Text = "读值: " + Util.str2X9(ma.readMemory(Util.uint2AddrFourBytes(ma.chipCfg.flashWrprOption), 4, Endian.Little), true);
+				tbFlashWrprRegisterValue.Text = "读值: " + Util.str2X9(ma.readMemory(Util.uint2AddrFourBytes(ma.chipCfg.flashWrprRegister), 4, Endian.Little), true);
 				
 				var (uuid_wafer_x, uuid_wafer_y, uuid_wafer_no, uuid_lot_no) = ma.readUUID();
 				tbUuidWaferXValue.Text = "读值: 0x" + uuid_wafer_x;

@@ -65,10 +65,9 @@ namespace WelbeVel
 				return;
 			}
 			
-			// The read asks for little-endian bytes and then decodes them as big-endian. Bit
-			// positions from chipCfg are counted on this decoded value, so changing either endian
-			// setting moves every field.
-			uint intOfFourBytes = Util.fourBytes2Uint(Util.str2Bytes(str), Endian.Big);
+			// The register comes back in memory order, low byte first, and is decoded as such, so
+			// the bit positions from chipCfg fall on the register's own bits.
+			uint intOfFourBytes = Util.fourBytes2Uint(Util.str2Bytes(str), Endian.Little);
 			tbFlashSRValue.Text = "读值: " + Util.str2X9(str, true);
 			string txTemp = "";
 			foreach (string bitFieldName in ma.chipCfg.flashSR.bitField.Keys)
@@ -94,7 +93,7 @@ namespace WelbeVel
 			{
 				return;
 			}
-			uint intOfFourBytes = Util.fourBytes2Uint(fourBytes, Endian.Big);
+			uint intOfFourBytes = Util.fourBytes2Uint(fourBytes, Endian.Little);
 			tbFlashCRValue.Text = "读值: " + Util.str2X9(str, true);
 			string txTemp = "";
 			foreach (string bitFieldItem in ma.chipCfg.flashCR.bitField.Keys)

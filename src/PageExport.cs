@@ -22,7 +22,7 @@ namespace WelbeVel {
         /// written only when the upper 16 address bits change. Shared static state, so saves must
         /// not run concurrently.
         /// </summary>
-        private static string previousHex386Str = "";
+        internal static string previousHex386Str = "";
 
         public static byte[] loadBin(string fileName) {
             return File.ReadAllBytes(fileName);
@@ -323,9 +323,9 @@ namespace WelbeVel {
 
                         }
                         else if (line.Length == 15 && line.Substring(0, 9) == ":02000002") {
-                            // Type 02 adds a segment base times 16 to the current high part
-                            // instead of replacing it.
-                            UintaddrHigh16 += Convert.ToUInt32(line.Substring(9, 4), 16) * 16;
+                            // Type 02 sets the base to the segment times 16, replacing the
+                            // current high part.
+                            UintaddrHigh16 = Convert.ToUInt32(line.Substring(9, 4), 16) * 16;
 
                         }
                         else {

@@ -144,10 +144,10 @@ namespace WelbeVel
 
         public static uint fourBytes2Uint(byte[] ba, Endian endn = Endian.Big)
         {
-            if (endn == Endian.Big)
+            if (endn == Endian.Little)
             {
-                // The reverse makes this method read the array least significant byte first when
-                // endn is Big; the length check is applied after it.
+                // Little means the array holds the least significant byte first, so it is reversed
+                // into the high-byte-first order the formula below reads.
                 ba = ba.Reverse().ToArray();
             }
             if (ba.Length != 4) throw new Exception("Not 4 bytes");
