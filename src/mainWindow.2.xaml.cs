@@ -36,7 +36,7 @@ namespace WelbeVel
 
         private void pdf_manual_click(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(AppDomain.CurrentDomain.BaseDirectory.Replace("\\", "/") + "doc/WelbeVel_manual.pdf");
+            System.Diagnostics.Process.Start(new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory.Replace("\\", "/") + "doc/WelbeVel_manual.pdf") { UseShellExecute = true });
         }
 
         private void about_click(object sender, RoutedEventArgs e)
