@@ -220,6 +220,11 @@ namespace WelbeVel
 
         }
 
+        private void btnSave_click(object sender, RoutedEventArgs e)
+        {
+            saveCfg();
+        }
+
         private void btnConnDisconn_click(object sender, RoutedEventArgs e)
         {
             // The button's text is the connection state; changing the caption strings here or in
