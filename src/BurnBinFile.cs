@@ -100,7 +100,7 @@ namespace WelbeVel
                     }
                     else
                     {
-                        mainWin.HideShowMenu(true);
+                        System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => mainWin.HideShowMenu(true)));
                     }
                 });
                 th_writer.Start();

@@ -80,12 +80,13 @@ namespace WelbeVel
 
         public static CfgStruct GetCfgStruct()
         {
+            CfgYamlFile yaml = new CfgYamlFile(SystemCfg.ProjectCfgFile);
             if (!File.Exists(SystemCfg.ProjectCfgFile))
             {
-                LogManager.GetLogger("CfgYamlFile");
+                LogManager.GetLogger("CfgYamlFile").Info("no cfg file, write defaults to " + SystemCfg.ProjectCfgFile);
+                yaml.Save(yaml.Load(), showMsg: false);
             }
 
-            CfgYamlFile yaml = new CfgYamlFile(SystemCfg.ProjectCfgFile);
             return yaml.Load();
         }
 

@@ -110,10 +110,10 @@ namespace WelbeVel {
                 // address plus 1 checksum).
                 int s19LineDataByteLen = Convert.ToInt32(line.Substring(2, 2), 16) - 5;
                 uint datAddr = Convert.ToUInt32(line.Substring(4, 8), 16);
-                if (!firstLine) {
+                if (!firstLine || datAddr < minAddress) {
                     firstLine = true;
-                    // The returned minimum is the first record's address, not the smallest key, so
-                    // it assumes records are in ascending order.
+                    // The returned minimum is the smallest record address, so records may come in
+                    // any order.
                     minAddress = datAddr;
                 }
                 // Expected length is 6 (type, count, checksum) plus 8 address chars plus 2 per
@@ -335,7 +335,7 @@ namespace WelbeVel {
                             if (checkHexChecksum(line)) {
                                 int lineDataByteLenNum = Convert.ToInt32(line.Substring(1, 2), 16);
                                 uint datAddr = Convert.ToUInt32(line.Substring(3, 4), 16) + UintaddrHigh16;
-                                if (!firstLine) {
+                                if (!firstLine || datAddr < minAddr) {
                                     firstLine = true;
                                     minAddr = datAddr; ;
                                 }

@@ -262,14 +262,15 @@ namespace WelbeVel {
                 return;
             }
 
-            // A timeout returns silently. Only a "yy" reply counts as success, after which boot
-            // mode is re-entered before the status is reread.
+            // A timeout returns silently. Only a "yy" reply counts as success, after which the chip
+            // resets, so boot mode is re-entered after ResetWaitSeconds before the status is reread.
             var cmdResult = ma.readoutProtect();
             if (ma.spChat.ReadTimedOut) {
                 return;
             }
 
             if (cmdResult == "yy") {
+                Thread.Sleep(SystemCfg.ResetWaitSeconds * 1000);
                 if (ma.enterBootMode()) {
                     this.ShowReadWriteProtectStatus();
                 }

@@ -47,8 +47,7 @@ namespace WelbeVel
                 dataDict[0] = data;
 
             }
-            // This is an if, not else if, so a .bin file also reaches the merge below with
-            // firstDataAddr still 0.
+            // This is an if, not else if, so a .bin file also reaches the merge below.
             if (ext == ".s19")
             {
                 (dataDict, firstDataAddr) = PageExport.loadS37(fileName);
@@ -61,11 +60,9 @@ namespace WelbeVel
 
 
             if (dataDict == null || dataDict.Keys.Count == 0) return;
-            // All records are merged into one buffer, gaps filled with 0xFF, keyed at the first
-            // data address.
-            byte[] data1 = PageExport.mergeDataDictToBytes(dataDict, 0xff);
-            dataDict.Clear();
-            dataDict[firstDataAddr] = data1;
+            // Adjacent records are joined into blocks padded to whole words; blocks apart stay
+            // apart, so a file with option bytes is not one buffer up to 0x1FFFF800.
+            DictData.mergeDataDictAndFill0xFF(dataDict);
         }
 
         internal int getDataDictContentLength()

@@ -106,7 +106,7 @@ namespace WelbeVel {
         }
 
         public string getVersionAndStatus() {
-            return runCmd(0x01, -1);
+            return runCmd(0x01, 5);
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace WelbeVel {
             // Reset first so a timeout or bad reply never leaves an earlier protected state in
             // place.
             inReadProtect = false;
-            string s = runCmd(0x01, -1);
+            string s = runCmd(0x01, 5);
             if (spChat.ReadTimedOut) {
                 return -1;
             }
