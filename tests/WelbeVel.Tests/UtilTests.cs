@@ -87,5 +87,31 @@ namespace WelbeVel.Tests
             Assert.Equal(new uint[] { 4 }, dict.Keys);
             Assert.Equal(new byte[] { 1, 0xFF, 0xFF, 0xFF }, dict[4]);
         }
+
+        [Fact]
+        public void MergeDataDict_JoinsAdjacentRecordsAndKeepsBlocksApart()
+        {
+            // 16-byte records of pages 0-1 and 5 plus the 16 option bytes, as a .hex of them loads.
+            var dict = new Dictionary<uint, byte[]>();
+            void Records(uint start, uint end)
+            {
+                for (uint a = start; a < end; a += 16) dict[a] = new byte[16] { (byte)(a >> 4), 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15 };
+            }
+            Records(0x1FFFF800, 0x1FFFF810);
+            Records(0x08001400, 0x08001800);
+            Records(0x08000000, 0x08000800);
+            DictData.mergeDataDictAndFill0xFF(dict);
+            Assert.Equal(new uint[] { 0x08000000, 0x08001400, 0x1FFFF800 }, new SortedSet<uint>(dict.Keys));
+            Assert.Equal(2048, dict[0x08000000].Length);
+            Assert.Equal(0x7F, dict[0x08000000][0x7F0]);
+            Assert.Equal(1024, dict[0x08001400].Length);
+            Assert.Equal(16, dict[0x1FFFF800].Length);
+
+            // A block ending short of the next word is padded up to it and joined; the last one is padded.
+            var gap = new Dictionary<uint, byte[]> { [0x10] = new byte[] { 1, 2 }, [0x14] = new byte[] { 3, 4, 5 } };
+            DictData.mergeDataDictAndFill0xFF(gap);
+            Assert.Equal(new uint[] { 0x10 }, gap.Keys);
+            Assert.Equal(new byte[] { 1, 2, 0xFF, 0xFF, 3, 4, 5, 0xFF }, gap[0x10]);
+        }
     }
 }
