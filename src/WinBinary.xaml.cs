@@ -14,7 +14,6 @@ namespace WelbeVel
     {
         public ILog log = LogManager.GetLogger("WinBinary");
         private string fileName = "";
-        uint firstDataAddr;
         private Dictionary<uint, byte[]> dataDict = new Dictionary<uint, byte[]>();
         internal WinBinary(string _fileName)
         {
@@ -50,11 +49,11 @@ namespace WelbeVel
             // This is an if, not else if, so a .bin file also reaches the merge below.
             if (ext == ".s19")
             {
-                (dataDict, firstDataAddr) = PageExport.loadS37(fileName);
+                (dataDict, _) = PageExport.loadS37(fileName);
             }
             else if (ext == ".hex")
             {
-                (dataDict, firstDataAddr) = PageExport.loadHex(fileName);
+                (dataDict, _) = PageExport.loadHex(fileName);
             }
 
 
