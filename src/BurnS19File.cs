@@ -43,14 +43,9 @@ namespace WelbeVel
                 Util.msg(string.Format("物理地址错误: {0}", addrMin), "提示");
             }
 
-            // Keys are copied to a list first because the dictionary changes while looping; a
-            // shifted key landing on an unmoved one would overwrite it.
-            foreach (var addr in dataDict.Keys.ToList())
-            {
-                dataDict[addr + addrMin] = dataDict[addr];
-                dataDict.Remove(addr);
-
-            }
+            // The shifted keys go into a new dictionary, so no block is moved onto one not yet
+            // moved, and a shift of 0 keeps every block.
+            dataDict = dataDict.ToDictionary(kv => kv.Key + addrMin, kv => kv.Value);
 
             Util.cleanDict4FF(dataDict);
 

@@ -30,9 +30,8 @@ namespace WelbeVel
             {
                 byte[] hexBytes = dataDict[startAddr];
 
-                // Only the block length is checked; addresses above 0xFFFF are cut to their low 16
-                // bits.
-                if (hexBytes.Length > 65535)
+                // S1 records carry a 16-bit address, so the block must end at or below 0xFFFF.
+                if (startAddr + hexBytes.Length > 0x10000)
                 {
                     Util.msg("起始地址 + 数据长度 > 0xFFFF (64KB), 无法保存为S19, 请考虑S28 或 S37", "提示", MessageBoxButton.OK);
                     return;
@@ -195,7 +194,7 @@ namespace WelbeVel
 
         /// <summary>
         /// Merges blocks in address order when one ends exactly where the next starts, or within 3
-        /// bytes after padding the earlier one to a multiple of 4. Empty blocks are skipped but
+        /// bytes after filling the gap with 0xFF. Empty blocks are skipped but
         /// stay in the dictionary.
         /// </summary>
         public static void mergeDataDictAndFill0xFF(Dictionary<uint, byte[]> dataDict)
@@ -216,10 +215,11 @@ namespace WelbeVel
                     continue;
                 }
 
-                // fill to 4-fold
-                if (addr - (dataDict[preAddr].Length + preAddr) < 4)
+                // fill the gap of under 4 bytes with 0xFF, so the next block keeps its address
+                long gap = addr - (dataDict[preAddr].Length + preAddr);
+                if (gap < 4)
                 {
-                    dataDict[preAddr] = Util.fillBytesTo4Fold(dataDict[preAddr]);
+                    dataDict[preAddr] = dataDict[preAddr].Concat(Enumerable.Repeat((byte)0xFF, (int)Math.Max(gap, 0))).ToArray();
                     dataDict[preAddr] = dataDict[preAddr].Concat(dataDict[addr]).ToArray();
                     dataDict.Remove(addr);
                     continue;

@@ -58,6 +58,10 @@ namespace WelbeVel {
             }
             for (int i = 0; i < lastLineIndex; i++) {
                 string line = allLines[i];
+                // The S0 header record carries text, not data.
+                if (line.StartsWith("S0")) {
+                    continue;
+                }
                 if (!checkS19S37Checksum(line)) {
                     msg("s19 check sum 不正确: " + line);
                     return dataDict;
@@ -102,6 +106,10 @@ namespace WelbeVel {
             bool firstLine = false;
             for (int i = 0; i < lastLineIndex; i++) {
                 string line = allLines[i];
+                // The S0 header record carries text, not data.
+                if (line.StartsWith("S0")) {
+                    continue;
+                }
                 if (!checkS19S37Checksum(line)) {
                     msg("s37 check sum 不正确: " + line);
                     return (dataDict, 0);
@@ -153,18 +161,11 @@ namespace WelbeVel {
             // Keys are shifted down by baseAddr so S1's 16-bit address field holds offsets;
             // baseAddr above any key would wrap around as uint.
             startAddrNum -= baseAddr;
-            // ToList snapshots the keys so entries can be removed while re-keying.
-            foreach (uint i in dataDict.Keys.ToList()) {
-                // Re-keying in place can overwrite an existing key when a shifted key equals an
-                // unshifted one, for example a zero baseAddr moves every entry onto itself and
-                // then removes it.
-                dataDict[i - baseAddr] = dataDict[i];
-                dataDict.Remove(i);
-            }
-            // The limit is checked against the whole input length, not the filtered data, and only
-            // after the dictionary was already re-keyed.
-            if (bytesData.Length > 0xFFFF) {
-                msg("数据长度 > 0xFFFF (64KB), 无法保存为S19, 请考虑S28 或 S37");
+            // The shifted keys go into a new dictionary, so no entry lands on one not yet shifted.
+            dataDict = dataDict.ToDictionary(kv => kv.Key - baseAddr, kv => kv.Value);
+            // S1's address field has 16 bits, so the shifted data must end at or below 0xFFFF.
+            if (startAddrNum + bytesData.Length > 0x10000) {
+                msg("起始地址 + 数据长度 > 0xFFFF (64KB), 无法保存为S19, 请考虑S28 或 S37");
                 return 0;
             }
             var keyList = dataDict.Keys.ToList();
@@ -189,8 +190,8 @@ namespace WelbeVel {
             string strData = "";
             for (uint j = 0; j < bytesData.Length; j += s19ByteLen) {
                 uint addr = startAddrNum + j;
-                // Only the low 16 bits of the address are written; higher bits are silently
-                // dropped.
+                // Only the low 16 bits of the address are written; saveS19 refuses data that
+                // would need more.
                 strData += "S1" + ((uint)Math.Min(s19ByteLen, bytesData.Length - j) + 3).ToString("X2") +
                 (addr & 0xFFFF).ToString("X4") +
                     "";

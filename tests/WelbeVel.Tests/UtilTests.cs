@@ -112,6 +112,10 @@ namespace WelbeVel.Tests
             DictData.mergeDataDictAndFill0xFF(gap);
             Assert.Equal(new uint[] { 0x10 }, gap.Keys);
             Assert.Equal(new byte[] { 1, 2, 0xFF, 0xFF, 3, 4, 5, 0xFF }, gap[0x10]);
+            // A gap shorter than the word padding is filled as it is, so the next block keeps its address.
+            var shortGap = new Dictionary<uint, byte[]> { [0x10] = new byte[] { 1, 2, 3, 4, 5 }, [0x17] = new byte[] { 6 } };
+            DictData.mergeDataDictAndFill0xFF(shortGap);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 0xFF, 0xFF, 6 }, shortGap[0x10]);
         }
     }
 }
