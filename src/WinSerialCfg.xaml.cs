@@ -173,7 +173,9 @@ namespace WelbeVel
             mainWin.statusBarShowDuration(1, "打开串口");
 
             // Opening the port and entering boot mode run off the UI thread; every UI change
-            // inside must go through the dispatcher.
+            // inside must go through the dispatcher. The button stays off until the task ends, so
+            // a second click cannot start a second connect on the same chat object.
+            btnConnDisconn.IsEnabled = false;
             Task.Run(()=>
             {
                 // 重新打开串口
@@ -210,6 +212,10 @@ namespace WelbeVel
                     catch (Exception ex)
                     {
                         MessageBox.Show("串口连接失败, 原因: " + ex.ToString());
+                    }
+                    finally
+                    {
+                        Application.Current.Dispatcher.Invoke(() => btnConnDisconn.IsEnabled = true);
                     }
                 }
                 else
@@ -263,6 +269,7 @@ namespace WelbeVel
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
+            base.OnClosed(e);
             MainWindow mainWin = (MainWindow)Application.Current.MainWindow;
             mainWin.winSerialCfg = null;
             mainWin.Activate();

@@ -181,15 +181,18 @@ namespace WelbeVel {
         }
 
         public string readMemoryFromAddr(uint addr, int byteCount, Endian returnEndian = Endian.Little) {
-            // Both the first and the last byte of the range are checked, so a read that only
-            // spills into the boot loader or production info area is also refused.
-            if (checkAddrInBootLoader(addr) || checkAddrInBootLoader((uint)(addr + byteCount - 1))) {
+            // Both the first and the last byte of the range are checked, and a range around the
+            // area, so a read that only spills into or spans the boot loader or production info
+            // area is also refused.
+            if (checkAddrInBootLoader(addr) || checkAddrInBootLoader((uint)(addr + byteCount - 1))
+                || (addr < chipCfg.bootLoader[0] && addr + byteCount - 1 > chipCfg.bootLoader[1])) {
                 Util.msg("不能读系统内存里面的自举程序(boot loader)区.", "提示");
                 return "";
             }
 
             if (SystemCfg.DevMode == false) {
-                if (checkAddrInProductionInfo(addr) || checkAddrInProductionInfo((uint)(addr + byteCount - 1))) {
+                if (checkAddrInProductionInfo(addr) || checkAddrInProductionInfo((uint)(addr + byteCount - 1))
+                    || (addr < chipCfg.productionInfo[0] && addr + byteCount - 1 > chipCfg.productionInfo[1])) {
                     Util.msg("非开发者模式下，不能读生产信息区.", "提示");
                     return "";
                 }
@@ -307,10 +310,14 @@ namespace WelbeVel {
             if (wpSectors.Length == 0)
                 return "";
 
-            runCmd(0x63, -1);
+            string ret = runCmd(0x63, -1);
 
             if (spChat.ReadTimedOut) {
                 return "";
+            }
+            // A NACK to the command is handed back, so the sector list is not sent as a command.
+            if (ret.Length != 1 || ret[0] != ack) {
+                return ret;
             }
 
             // The sector list is sent with its count and XOR byte; per the summary above, a reply
@@ -606,9 +613,8 @@ namespace WelbeVel {
                 return;
             }
 
-            // mainFlash[1] is the last valid address, so this check also rejects data that would
-            // end exactly on it.
-            if (addr + data.Length > chipCfg.mainFlash[1]) {
+            // mainFlash[1] is the last valid address, so data may end exactly on it.
+            if (addr + data.Length - 1 > chipCfg.mainFlash[1]) {
                 Util.msg("地址 + 数据超过主闪存物理地址.", "提示");
                 return;
             }
@@ -711,8 +717,18 @@ namespace WelbeVel {
             }
 
             // 有些产品在写FLASH的选项字页后, 会自动产生一次重启
-            Thread.Sleep(SystemCfg.ResetWaitSeconds * 1000);
-            enterBootMode();
+            // With showUI the caller is the UI thread, so the wait runs on a pool thread and the
+            // countdown can update.
+            Action waitAndReenter = () => {
+                Thread.Sleep(SystemCfg.ResetWaitSeconds * 1000);
+                enterBootMode();
+            };
+            if (showUI) {
+                Task.Run(waitAndReenter);
+            }
+            else {
+                waitAndReenter();
+            }
         }
 
         /// <summary>
