@@ -81,8 +81,8 @@ namespace WelbeVel
             mainWin.tbTaskName.Text = "导出内存";
             ma.actionBtn = btnStartExport;
             mainWin.HideShowMenu(false);
-            // Pages are read off the UI thread. A read error returns at once and leaves the menu
-            // hidden and the progress bar as it was.
+            // Pages are read off the UI thread. A read error, already shown by readMemory, ends
+            // the task and shows the menu again.
             Task.Run(() =>
             {
                 for (int i = 0; i < checkedPages.Count; i++)
@@ -94,6 +94,12 @@ namespace WelbeVel
                     if (ma.ReadError)
                     {
                         // 在这里 InvokeRequired 总是为 false ? 不能在这里弹出消息窗口
+                        Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            mainWin.statusProgressBar.Value = 0;
+                            mainWin.tbTaskName.Text = "";
+                            mainWin.HideShowMenu(true);
+                        });
                         return;
                     }
                     // Later pages overwrite earlier ones at the same key.
@@ -155,11 +161,10 @@ namespace WelbeVel
             }
             double consumeSeconds = (DateTime.Now - startExportTime).TotalSeconds;
             Util.msg($"已保存 {totalLen} 字节到: {fileName} .\n\n总用时: {consumeSeconds.ToString("F2")} 秒.", "提示", MessageBoxButton.OK);
-            // The saved file is shown for checking; it is read through the same untrimmed text box
-            // path.
-            if (File.Exists(PageExport.exportedFileFullPath(tbFileName.Text)))
+            // The saved file is shown for checking, read through the same trimmed path.
+            if (File.Exists(fileName))
             {
-                tbNotice.Text = File.ReadAllText(PageExport.exportedFileFullPath(tbFileName.Text));
+                tbNotice.Text = File.ReadAllText(fileName);
             }
         }
 
@@ -167,10 +172,9 @@ namespace WelbeVel
         {
             for (int i = 0; i < ma.chipCfg.pageCount; i++)
             {
-                // Every page checkbox must have been registered by showFlashPages, or the cast
-                // fails on null.
+                // A page checkbox is missing when showFlashPages did not run (no MCU id).
                 CheckBox cb = (CheckBox)(this.FindName($"page{i}"));
-                cb.IsChecked = trueOrFalse;
+                if (cb != null) cb.IsChecked = trueOrFalse;
             }
         }
 
@@ -230,9 +234,7 @@ namespace WelbeVel
         private void showFlashPages() // 显示Flash页
         {
             if (ma.mcuIdNum == 0) { Util.msg("ma.chipCfg.mcuId == 0, 没成功进入模式?", "提示", MessageBoxButton.OK); return; }
-            // Each row holds 4 pages, but the zone caption uses pageCount / zoneCount. The two
-            // ranges only agree when that quotient is 4.
-            int pagesPerZone = ma.chipCfg.pageCount / ma.chipCfg.zoneCount;
+            // Each row holds 4 pages, and its button's caption and click cover those 4 pages.
             for (int i = 0; i < ma.chipCfg.pageCount / 4; i++)
             {
                 RowDefinition rowd = new RowDefinition();
@@ -241,7 +243,7 @@ namespace WelbeVel
 
                 Button zoneBtn = new System.Windows.Controls.Button();
                 zoneBtn.Name = $"zone{i}";
-                zoneBtn.Content = $"勾选页{i * pagesPerZone}~{(i + 1) * pagesPerZone - 1}";
+                zoneBtn.Content = $"勾选页{i * 4}~{i * 4 + 3}";
                 zoneBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
                 zoneBtn.Margin = new System.Windows.Thickness(10, 2, 0, 0);
                 zoneBtn.Width = 85;
@@ -303,7 +305,7 @@ namespace WelbeVel
             for (int page = 0; page < ma.chipCfg.pageCount; page++)
             {
                 CheckBox nameCb = (CheckBox)(this.FindName($"page{page}"));
-                if (nameCb.IsChecked == true)
+                if (nameCb?.IsChecked == true)
                 {
                     checkedPages.Add(page);
                 }

@@ -22,9 +22,6 @@ namespace WelbeVel
 		{
 			this.InitializeComponent();
 			this.ma = _ma;
-			// The ComboBox binds ProductIdObs and selectedProductId from this page, so the
-			// DataContext must be the page itself.
-			this.DataContext = this;
 			
 			MainWindow mw = (MainWindow)System.Windows.Application.Current.MainWindow;
 			
@@ -39,6 +36,10 @@ namespace WelbeVel
 				// the TwoWay-bound SelectedItem would match no entry.
 				selectedProductId = ma.mcuProductIdStr.ToUpper();
 			}
+			// The ComboBox binds ProductIdObs and selectedProductId from this page, so the
+			// DataContext must be the page itself. It is set after the selection, which raises no
+			// change notice, so the binding reads it.
+			this.DataContext = this;
 			
 			// 显示左侧菜单栏，和高亮菜单项
 			mw.HideShowMenu(true);

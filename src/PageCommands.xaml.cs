@@ -183,9 +183,9 @@ namespace WelbeVel
             // digits.
             byte[] startAddr = Util.hexStr2ByteArray(readMemoryStartAddr.Text);
             if (startAddr.Length != 4) { Util.msg("起始地址需要4个字节", "提示", MessageBoxButton.OK); return; }
-            // Convert.ToInt16 throws on text that is not a decimal number; only counts from 1 to
-            // 256 are sent.
-            int count = Convert.ToInt16(readMemoryCount.Text);
+            // Text that is not a decimal number in the short range is refused; only counts from 1
+            // to 256 are sent.
+            if (!short.TryParse(readMemoryCount.Text, out short count)) { Util.msg("数量需要1到256的数", "提示", MessageBoxButton.OK); return; }
             if (count > 256) { Util.msg("数量不能大于256", "提示", MessageBoxButton.OK); return; }
             if (count < 1) { Util.msg("数量不能小于1", "提示", MessageBoxButton.OK); return; }
 

@@ -51,8 +51,7 @@ namespace WelbeVel
             // Without a chip ID the page stays empty, and the buttons below then have no
             // checkboxes to look up.
             if (ma.mcuIdNum == 0) { Util.msg("ma.chipCfg.mcuId == 0, 没成功进入模式?", "提示", MessageBoxButton.OK); return; }
-            // Integer division; for example, 128/4 gives 32 pages per zone. This value is used
-            // only in the zone button labels.
+            // Integer division; for example, 128/4 gives 32 pages per zone, shown four a row.
             int pagesPerZone = ma.chipCfg.pageCount / ma.chipCfg.zoneCount;  //如128/4=32, 每个扇区32页
             // The page is drawn from the protection state read here; it is not redrawn if
             // protection changes later.
@@ -61,8 +60,8 @@ namespace WelbeVel
             {
                 //panel
                 PagesGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(30) });
-                // Row 0 is the 5-pixel spacer from the XAML, so zone n goes in row n + 1.
-                int iRow = zone + 1;
+                // Row 0 is the 5-pixel spacer from the XAML; a zone starts in the row just added.
+                int iRow = PagesGrid.RowDefinitions.Count - 1;
                 var wrapPanel = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 0, 15, 0) };
                 var wrapPanelImage = new Image { Height = 16, Margin = new Thickness(0, -3, 0, 0) };
                 var wrapPanelLabel = new Label { Content = $"区{zone}", Margin = new Thickness(0, 2, 0, 0) };
@@ -95,13 +94,16 @@ namespace WelbeVel
                     this.RegisterName(btnZone.Name, btnZone); //不登记会报错：System.ArgumentException:“the name could not be found”
                 }
                 //pages in sectoren
-                for (int iPageInZone = 0; iPageInZone < 4; iPageInZone++)
+                for (int iPageInZone = 0; iPageInZone < pagesPerZone; iPageInZone++)
                 {
+                    // Four pages a row; each further four take a new row.
+                    if (iPageInZone > 0 && iPageInZone % 4 == 0) { PagesGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(30) }); }
+                    int pageRow = PagesGrid.RowDefinitions.Count - 1;
                     Rectangle rect = new Rectangle { Fill = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#f4f4f4")) };
-                    Grid.SetRow(rect, iRow);
-                    Grid.SetColumn(rect, iPageInZone + 1);
+                    Grid.SetRow(rect, pageRow);
+                    Grid.SetColumn(rect, iPageInZone % 4 + 1);
                     PagesGrid.Children.Add(rect);
-                    CheckBox cb = new CheckBox { Name = $"page{zone * 4 + iPageInZone}", Content = $"页{zone * 4 + iPageInZone}", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(6, 8, 0, 0) };
+                    CheckBox cb = new CheckBox { Name = $"page{zone * pagesPerZone + iPageInZone}", Content = $"页{zone * pagesPerZone + iPageInZone}", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(6, 8, 0, 0) };
                     if (ma.writeProtectedZones.Contains(zone))
                     {
                         // Protected pages are still created and registered so that name lookups
@@ -111,8 +113,8 @@ namespace WelbeVel
                         cb.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("Gray"));
                         cb.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("Gray"));
                     }
-                    Grid.SetRow(cb, iRow);
-                    Grid.SetColumn(cb, iPageInZone + 1);
+                    Grid.SetRow(cb, pageRow);
+                    Grid.SetColumn(cb, iPageInZone % 4 + 1);
                     PagesGrid.Children.Add(cb);
                     // Every checkbox is registered, whatever its zone, because getCheckedPages
                     // looks up each page number by name.
@@ -143,9 +145,11 @@ namespace WelbeVel
             {
                 ((Button)sender).Content = "勾选" + ((Button)sender).Content.ToString().Substring(2);
             }
-            for (int iPageInZone = 0; iPageInZone < 4; iPageInZone++)
+            // The pages toggled are the ones in the button's label, pagesPerZone of them.
+            int pagesPerZone = ma.chipCfg.pageCount / ma.chipCfg.zoneCount;
+            for (int iPageInZone = 0; iPageInZone < pagesPerZone; iPageInZone++)
             {
-                CheckBox c = (CheckBox)this.FindName($"page{zone * 4 + iPageInZone}");
+                CheckBox c = (CheckBox)this.FindName($"page{zone * pagesPerZone + iPageInZone}");
                 c.IsChecked = ischecked;
             }
         }

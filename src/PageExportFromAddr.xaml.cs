@@ -82,10 +82,20 @@ namespace WelbeVel
             startExportTime = DateTime.Now;
 
             // Both fields are parsed as hex after the spaces and "_" separators added on focus
-            // loss are stripped. Bad text throws FormatException here.
-            uint startAddr = Convert.ToUInt32(tbStartAddr.Text.Replace(" ", "").Replace("_", "").Trim(), 16);
+            // loss are stripped. Bad text is refused with a message.
+            uint startAddr;
+            int byteCount;
+            try
+            {
+                startAddr = Convert.ToUInt32(tbStartAddr.Text.Replace(" ", "").Replace("_", "").Trim(), 16);
+                byteCount = Convert.ToInt32(tbByteCount.Text.Replace(" ", "").Replace("_", "").Trim(), 16);
+            }
+            catch (Exception)
+            {
+                Util.msg("起始地址和字节数需要16进制数", "提示", MessageBoxButton.OK);
+                return;
+            }
             byte[] startAddrBytes = Util.uint2AddrFourBytes(startAddr);
-            int byteCount = Convert.ToInt32(tbByteCount.Text.Replace(" ", "").Replace("_", "").Trim(), 16);
 
             MainWindow mainWindow = (MainWindow)Application.Current.MainWindow;
             // The task name only distinguishes option bytes by an exact match with the option

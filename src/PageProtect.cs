@@ -82,6 +82,11 @@ namespace WelbeVel {
             }
             this.targetWriteProtectBtnList.Clear();
             targetWriteProtectBoolList.Clear();
+            // The untracked zone rectangles, text blocks and bottom spacer of an earlier run are
+            // removed by their row; only the header in row 0 stays.
+            foreach (var c in ZonePageGrid.Children.OfType<UIElement>().Where(c => Grid.GetRow(c) > 0).ToList()) {
+                ZonePageGrid.Children.Remove(c);
+            }
 
             // Row 0 holds the header texts from the XAML and must stay; every zone row is rebuilt
             // below.

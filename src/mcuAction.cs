@@ -64,7 +64,7 @@ namespace WelbeVel {
             }
             // Bytes are mapped one to one into chars through ISO-8859-1, so callers can treat
             // ret[i] as the raw byte value; an ACK 0x79 shows up as 'y'.
-            return Encoding.GetEncoding("iso-8859-1").GetString(spChat.InBytes.ToArray());
+            lock (spChat.InBytes) return Encoding.GetEncoding("iso-8859-1").GetString(spChat.InBytes.ToArray());
         }
 
         public bool enterBootMode() {

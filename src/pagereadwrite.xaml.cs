@@ -58,16 +58,26 @@ namespace WelbeVel
         private void btnReadMemory_click(object sender, RoutedEventArgs e)
         {
             // Spaces and underscores are removed first because tbLostFocus shows eight-digit
-            // addresses as XXXX_XXXX, which Convert.ToUInt32 cannot parse in base 16.
-            byte[] startAddr = Util.uint2AddrFourBytes(Convert.ToUInt32(readMemoryStartAddr.Text.Replace(" ", "").Replace("_", "").Trim(), 16));
+            // addresses as XXXX_XXXX, which Convert.ToUInt32 cannot parse in base 16. Empty or
+            // non-hex text, and a count that is no number in the short range, are refused.
+            byte[] startAddr;
+            int bytesCount;
+            try
+            {
+                startAddr = Util.uint2AddrFourBytes(Convert.ToUInt32(readMemoryStartAddr.Text.Replace(" ", "").Replace("_", "").Trim(), 16));
+                bytesCount = Convert.ToInt16(readMemoryCount.Text);
+            }
+            catch (Exception)
+            {
+                Util.msg("起始地址需要16进制数, 数量需要1到256的数", "提示", MessageBoxButton.OK);
+                return;
+            }
             if (startAddr.Length != 4)
             {
                 Util.msg("起始地址需要4个字节", "提示", MessageBoxButton.OK);
                 return;
             }
-            // Convert.ToInt16 throws on text that is not a number or is outside the short range.
-            // The count must then be between 1 and 256.
-            int bytesCount = Convert.ToInt16(readMemoryCount.Text);
+            // The count must be between 1 and 256.
             if (bytesCount > 256)
             {
                 Util.msg("数量不能大于256", "提示", MessageBoxButton.OK);
@@ -306,7 +316,7 @@ namespace WelbeVel
                     string s = ma.readMemory(Util.uint2AddrFourBytes(addr + (uint)(i * SystemCfg.BytesPerCmd)),
                         Math.Min(SystemCfg.BytesPerCmd, count - i * SystemCfg.BytesPerCmd), Endian.Little);
                     if (ma.ReadError)
-                        return;
+                        break;
                     strList.Add(s);
                     Application.Current.Dispatcher.Invoke(() => {
                         ((MainWindow)Application.Current.MainWindow)
@@ -314,6 +324,8 @@ namespace WelbeVel
                     });
                 }
 
+                // A read error, already shown by readMemory, leaves dataRead short, so the
+                // compare below fails and is reported.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     MainWindow mw = ((MainWindow)Application.Current.MainWindow);
@@ -364,7 +376,16 @@ namespace WelbeVel
                     string s = ma.readMemory(Util.uint2AddrFourBytes(addr + (uint)(i * SystemCfg.BytesPerCmd)),
                         Math.Min(SystemCfg.BytesPerCmd, count - i * SystemCfg.BytesPerCmd), Endian.Little);
                     if (ma.ReadError)
+                    {
+                        // The read error was shown by readMemory; the task ends with nothing saved.
+                        Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            mainWin.statusProgressBar.Value = 0;
+                            mainWin.tbTaskName.Text = "";
+                            mainWin.HideShowMenu(true);
+                        });
                         return;
+                    }
                     strList.Add(s);
                     Application.Current.Dispatcher.Invoke(() => {
                         ((MainWindow)Application.Current.MainWindow)
@@ -459,7 +480,7 @@ namespace WelbeVel
                 return false;
             }
             InStr = "";
-            InBytes.Clear();
+            lock (InBytes) InBytes.Clear();
             // An already open port is reused. Its input buffer is cleared, and the receive handler
             // is attached again if Pause had detached it.
             if (sPort != null && sPort.IsOpen)
@@ -549,9 +570,9 @@ namespace WelbeVel
             try
             {
                 // InStr holds only the latest chunk, while InBytes accumulates everything since
-                // the last clear.
+                // the last clear; InBytes is locked, as the sending thread clears and copies it.
                 InStr = spx.ReadExisting();
-                InBytes.AddRange(System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(InStr));
+                lock (InBytes) InBytes.AddRange(System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(InStr));
             }
             catch {
                 MessageBox.Show("Read serial error, connection closed?");
@@ -598,7 +619,7 @@ namespace WelbeVel
             try
             {
                 InStr = "";
-                InBytes.Clear();
+                lock (InBytes) InBytes.Clear();
                 if (sPort != null)
                 {
                     sPort.DiscardInBuffer();
