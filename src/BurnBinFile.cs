@@ -124,7 +124,7 @@ namespace WelbeVel
                 }
             }
 
-            List<int> int_List = new List<int>();
+            List<int> pagesToErase = new List<int>();
             // Pages are 1024 bytes, rounded up; e.g. 2500 bytes need pages 0, 1 and 2.
             for (int n = 0; n < (binDataLength + 1023) / 1024; n++)
             {
@@ -136,10 +136,10 @@ namespace WelbeVel
                     Util.msg(string.Format("第{0}区处于写保护, 所以无法擦除第{1}页", eraseZone, n), "提示", MessageBoxButton.OK);
                     return false;
                 }
-                int_List.Add(n);
+                pagesToErase.Add(n);
             }
             // Page numbers are sent as single bytes, so only pages 0–255 can be listed.
-            string state1 = ma.eraseFlashPages(int_List.Select(n => Convert.ToByte(n)).ToArray());
+            string state1 = ma.eraseFlashPages(pagesToErase.Select(n => Convert.ToByte(n)).ToArray());
             // A timeout is checked before the reply, since a missing answer should also stop the
             // burn.
             if (ma.spChat.ReadTimedOut == true) //如果再次无应答,就停止烧录

@@ -114,16 +114,16 @@ namespace WelbeVel
         private void btnStartBurn_click(object sender, RoutedEventArgs e)
         {
             // The box may hold a short path, so it is expanded before the existence check.
-            string file_Full_Path = PageExport.exportedFileFullPath(tbFileName.Text.Trim());
-            string ext = Path.GetExtension(file_Full_Path).ToLower();
-            if (File.Exists(file_Full_Path) == false)
+            string fileFullPath = PageExport.exportedFileFullPath(tbFileName.Text.Trim());
+            string ext = Path.GetExtension(fileFullPath).ToLower();
+            if (File.Exists(fileFullPath) == false)
             {
-                Util.msg(file_Full_Path + "不存在", "提示");
+                Util.msg(fileFullPath + "不存在", "提示");
                 return;
             }
             // Stored so the action can find the button that started it.
             ma.actionBtn = btnStartBurn;
-            burnComboFile(file_Full_Path);
+            burnComboFile(fileFullPath);
         }
 
 

@@ -156,8 +156,8 @@ namespace WelbeVel
                 // Gap is the next address minus the current end; e.g. a 4-byte block at 0x100 then
                 // one at 0x108 gives a gap of 4. Overlapping blocks would make it negative.
                 int interval = (int)(optionAddrs[i] - (optionStartAddr + optionData.Length));
-                byte[] zero = Enumerable.Range(0, interval).Select(n => (byte)0xFF).ToArray();
-                optionData = optionData.Concat(zero).ToArray();
+                byte[] gapFill = Enumerable.Range(0, interval).Select(n => (byte)0xFF).ToArray();
+                optionData = optionData.Concat(gapFill).ToArray();
                 optionData = optionData.Concat(dataDict[optionAddrs[i]]).ToArray();
             }
             foreach (var x in optionAddrs)

@@ -104,9 +104,8 @@ namespace WelbeVel
         public static ChipCfgStructNumber GetChipCfgStruct(String mcuProductIdStr)
         {
             // The file name is the product id lower-cased, e.g. "ABC123" becomes data\abc123.yml.
-            ChipCfgYamlFile ccJson = new ChipCfgYamlFile(@"data\" + mcuProductIdStr.ToLower() + ".yml");
-            ChipCfgStructNumber retFlashCfg = ccJson.Load();
-            return retFlashCfg;
+            ChipCfgYamlFile chipCfgYaml = new ChipCfgYamlFile(@"data\" + mcuProductIdStr.ToLower() + ".yml");
+            return chipCfgYaml.Load();
         }
 
         /// <summary>
@@ -131,11 +130,10 @@ namespace WelbeVel
         public bool ResourceExists(string resourcePath)
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
-            string[] nms = assembly.GetManifestResourceNames();
             return ResourceExists(assembly, resourcePath);
         }
 
-        /* this method gets called by ResoucExists()
+        /* this method gets called by ResourceExists()
         */
         public bool ResourceExists(Assembly assembly, string resourcePath)
         {

@@ -20,7 +20,7 @@ namespace WelbeVel
             func = _func;
             countDownSeconds = _countDownSeconds;
             MainWindow mw = (MainWindow)Application.Current.MainWindow;
-            this.Owner = (Window)mw;
+            this.Owner = mw;
             this.Top = mw.Top + 60;
             this.Left = mw.Left + 60;
         }
@@ -48,9 +48,9 @@ namespace WelbeVel
                 {
                     dt.Stop();
                     Close();
-                    var MainWin = (MainWindow)Application.Current.MainWindow;
+                    var mainWin = (MainWindow)Application.Current.MainWindow;
 
-                    MainWin.Activate();
+                    mainWin.Activate();
                     func();
                     return;
                 }

@@ -285,10 +285,10 @@ namespace WelbeVel
         {
             // The zone index comes from the button name after "zone".
             int zoneNumber = Convert.ToInt32(((Button)sender).Name.Substring(4));
-            bool bb = false;
+            bool isChecked = false;
             if (sender != null && ((Button)sender).Content.ToString().Substring(0, 2) == "勾选")
             {
-                bb = true;
+                isChecked = true;
                 ((Button)sender).Content = "不选" + ((Button)sender).Content.ToString().Substring(2);
             }
             else { ((Button)sender).Content = "勾选" + ((Button)sender).Content.ToString().Substring(2); }
@@ -296,7 +296,7 @@ namespace WelbeVel
             for (int j = 0; j < 4; j++)
             {
                 var nameCb = (CheckBox)(this.FindName($"page{zoneNumber * 4 + j}"));
-                nameCb.IsChecked = bb;
+                nameCb.IsChecked = isChecked;
             }
         }
         private List<int> getCheckedPages()

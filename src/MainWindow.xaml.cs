@@ -53,11 +53,11 @@ namespace WelbeVel
 
         private void showHtmFile(string htmFile)
         {
-            WinHelp chgLog = new WinHelp(htmFile);
-            chgLog.Owner = this;
-            chgLog.Top = Top + 100;
-            chgLog.Left = Left + 100;
-            chgLog.Show();
+            WinHelp winHelp = new WinHelp(htmFile);
+            winHelp.Owner = this;
+            winHelp.Top = Top + 100;
+            winHelp.Left = Left + 100;
+            winHelp.Show();
         }
 
         public MainWindow()
@@ -135,7 +135,8 @@ namespace WelbeVel
                     if (taskName != "")
                     {
                         tmp.tbTaskName.Text = taskName;
-                    }                }));
+                    }
+                }));
                 // Counts 0, 5, ..., 95 in 20 steps of intervalMs each, so the bar never shows 100
                 // before it is reset to 0; a 1-second duration gives 50 ms per step.
                 for (int i = 0; i < 100; i += 5)

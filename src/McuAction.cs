@@ -36,10 +36,10 @@ namespace WelbeVel {
         public McuAction() {
             spChat = new SerialPortChat();
             getKnownCmds();
-            getHiddenInfo();
+            getProductIds();
         }
 
-        private void getHiddenInfo() {
+        private void getProductIds() {
             productIdDict[0xa802] = "ms32f031";
         }
 
@@ -94,7 +94,7 @@ namespace WelbeVel {
         public string runCmd(byte cmd, int maxBytesToReceive = -1) {
             // Each boot loader command is sent as the command byte followed by its complement (255
             // - cmd), so 0x11 goes out as 0x11 0xEE and 0x00 as 0x00 0xFF.
-            return runByteArray(new byte[] { cmd, BitConverter.GetBytes(255-cmd)[0] }, maxBytesToReceive);
+            return runByteArray(new byte[] { cmd, (byte)(255 - cmd) }, maxBytesToReceive);
         }
 
         /// <summary>
@@ -357,19 +357,19 @@ namespace WelbeVel {
         public void getWriteProtectZones() {
             List<int> zone = new List<int>();
 
-            string dataInWin10 = this.readMemory(Util.uint2AddrFourBytes(chipCfg.flashWrprRegister), 4, Endian.Little);
+            string readout = this.readMemory(Util.uint2AddrFourBytes(chipCfg.flashWrprRegister), 4, Endian.Little);
 
-            if (dataInWin10 == "") {
+            if (readout == "") {
                 return;
             }
             // Only the lowest byte of the WRPR register is used, so at most zones 0 to 7 are
             // reported.
-            byte wrpr0141 = (byte)dataInWin10[0];
+            byte wrpr = (byte)readout[0];
             for (int i = 0; i < 8; i++) {
-                int inv8BitValue = (wrpr0141 >> i) & 0x01;
+                int zoneBit = (wrpr >> i) & 0x01;
 
                 // 位为0表示那个Flash区域被写保护了
-                if (inv8BitValue == 0) {
+                if (zoneBit == 0) {
                     zone.Add(i);
                 }
             }
@@ -386,15 +386,15 @@ namespace WelbeVel {
 
             // The chip ID is read from the word at 0x40 0x01 0x00 0xFC; bytes 3 and 2 form the
             // 16-bit ID, high byte first.
-            string dataInWin10 = this.readMemory(new byte[] { 0x40, 0x01, 0x00, 0xfc }, 4, Endian.Little);
+            string readout = this.readMemory(new byte[] { 0x40, 0x01, 0x00, 0xfc }, 4, Endian.Little);
 
 
             // 返回值应由硬件相关的程序译码
-            if (dataInWin10.Length < 4)
+            if (readout.Length < 4)
                 return mcuIdNum;
 
-            mcuIdNum = (dataInWin10[3] << 8) + dataInWin10[2];
-            this.mcuIdStr = Convert.ToByte(dataInWin10[3]).ToString("X2") + Convert.ToByte(dataInWin10[2]).ToString("X2");
+            mcuIdNum = (readout[3] << 8) + readout[2];
+            this.mcuIdStr = Convert.ToByte(readout[3]).ToString("X2") + Convert.ToByte(readout[2]).ToString("X2");
             // Only IDs listed in productIdDict load a chip configuration; for any other ID chipCfg
             // and the byte counts stay as they were.
             if (productIdDict.ContainsKey(mcuIdNum)) {
@@ -415,17 +415,17 @@ namespace WelbeVel {
                             chipCfg.uuid_lot_no_bytes;
             // The four UUID fields are taken as one contiguous block starting at the wafer X
             // address, in the order x, y, wafer number, lot number.
-            string dataInWin10 = readMemory(Util.uint2AddrFourBytes(chipCfg.uuid_wafer_x_addr), UUIDBytes, Endian.Little);
-            if (dataInWin10.Length < UUIDBytes) {
+            string readout = readMemory(Util.uint2AddrFourBytes(chipCfg.uuid_wafer_x_addr), UUIDBytes, Endian.Little);
+            if (readout.Length < UUIDBytes) {
                 return ("", "", "","");
             }
 
 
-            string uuid_wafer_x = Util.bytes2HexStr(Util.str2Bytes(dataInWin10.Substring(0, chipCfg.uuid_wafer_x_bytes)));
-            string uuid_wafer_y = Util.bytes2HexStr(Util.str2Bytes(dataInWin10.Substring(chipCfg.uuid_wafer_x_bytes, chipCfg.uuid_wafer_y_bytes)));
-            string uuid_wafer_no = Util.bytes2HexStr(Util.str2Bytes(dataInWin10.Substring(chipCfg.uuid_wafer_x_bytes + chipCfg.uuid_wafer_y_bytes,
+            string uuid_wafer_x = Util.bytes2HexStr(Util.str2Bytes(readout.Substring(0, chipCfg.uuid_wafer_x_bytes)));
+            string uuid_wafer_y = Util.bytes2HexStr(Util.str2Bytes(readout.Substring(chipCfg.uuid_wafer_x_bytes, chipCfg.uuid_wafer_y_bytes)));
+            string uuid_wafer_no = Util.bytes2HexStr(Util.str2Bytes(readout.Substring(chipCfg.uuid_wafer_x_bytes + chipCfg.uuid_wafer_y_bytes,
                                                                                                       chipCfg.uuid_wafer_no_bytes)));
-            string uuid_lot_no = Util.bytes2HexStr(Util.str2Bytes(dataInWin10.Substring(chipCfg.uuid_wafer_x_bytes +
+            string uuid_lot_no = Util.bytes2HexStr(Util.str2Bytes(readout.Substring(chipCfg.uuid_wafer_x_bytes +
                                                                                                       chipCfg.uuid_wafer_y_bytes +
                                                                                                       chipCfg.uuid_wafer_no_bytes,
                                                                                                      chipCfg.uuid_lot_no_bytes)));
@@ -452,7 +452,7 @@ namespace WelbeVel {
 
                     // This is a ceiling division, e.g. 600 bytes at 256 per command gives (599 /
                     // 256) + 1 = 3 commands; an empty array still yields one command.
-                    int nCmd = (data.Length - 1) / SystemCfg.BytesPerCmd + 1; ;
+                    int nCmd = (data.Length - 1) / SystemCfg.BytesPerCmd + 1;
 
                     // 每次写一条命令的字节数
                     for (int i = 0; i < nCmd; i++) {
@@ -624,7 +624,7 @@ namespace WelbeVel {
             // 在另一线程上写芯片
             Task.Run(() => {
                 // As in writeDataDict, this is the ceiling number of write commands needed.
-                int nCmd = (data.Length - 1) / SystemCfg.BytesPerCmd + 1; ;
+                int nCmd = (data.Length - 1) / SystemCfg.BytesPerCmd + 1;
 
                 // 每次写一条命令的字节数
                 for (int i = 0; i < nCmd; i++) {
@@ -687,17 +687,17 @@ namespace WelbeVel {
 
             // The whole option area is read first and patched in memory, so bytes outside the
             // requested range are written back unchanged.
-            string dataInWin10 = this.readMemory(Util.uint2AddrFourBytes(chipCfg.option[0]), optionByteCount, Endian.Little);
+            string readout = this.readMemory(Util.uint2AddrFourBytes(chipCfg.option[0]), optionByteCount, Endian.Little);
 
-            if (dataInWin10.Length < optionByteCount) {
-                Util.msg(string.Format("异常: 从Option没读到 {0} 个字节，只读到{1}. 不再读选项区", optionByteCount, dataInWin10.Length), "提示");
+            if (readout.Length < optionByteCount) {
+                Util.msg(string.Format("异常: 从Option没读到 {0} 个字节，只读到{1}. 不再读选项区", optionByteCount, readout.Length), "提示");
                 return;
             }
 
 
 
-            for (int i = 0; i < dataInWin10.Length; i++) {
-                option.Add((byte)dataInWin10[i]);
+            for (int i = 0; i < readout.Length; i++) {
+                option.Add((byte)readout[i]);
             }
 
             // 根据写入的地址, 写入数据

@@ -1,6 +1,5 @@
 using log4net;
 using Microsoft.Win32;
-using WelbeVel;
 using System;
 using System.IO;
 using System.Linq;

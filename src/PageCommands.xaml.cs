@@ -74,7 +74,7 @@ namespace WelbeVel
                 return;
             }
             int iCount = 0;
-            string strCapalbeCmd = "MCU支持的命令:\n";
+            string strCapableCmd = "MCU支持的命令:\n";
             // Every byte of the payload is listed, including the leading count byte; bytes not
             // found in knownCmds are shown with an empty name.
             foreach (char c in cmds)
@@ -83,10 +83,10 @@ namespace WelbeVel
                 string cmdStr = "";
                 if (ma.knownCmds.ContainsKey(b))
                     cmdStr = ma.knownCmds[b];
-                strCapalbeCmd += $"#{iCount}: 0x{b.ToString("X2")}, {cmdStr}\n";
+                strCapableCmd += $"#{iCount}: 0x{b.ToString("X2")}, {cmdStr}\n";
                 iCount++;
             }
-            resultTextBlock.Text = strCapalbeCmd + "\n";
+            resultTextBlock.Text = strCapableCmd + "\n";
         }
 
         /// <summary>

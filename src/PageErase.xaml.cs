@@ -99,7 +99,7 @@ namespace WelbeVel
                     // Four pages a row; each further four take a new row.
                     if (iPageInZone > 0 && iPageInZone % 4 == 0) { PagesGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(30) }); }
                     int pageRow = PagesGrid.RowDefinitions.Count - 1;
-                    Rectangle rect = new Rectangle { Fill = (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#f4f4f4")) };
+                    Rectangle rect = new Rectangle { Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#f4f4f4")) };
                     Grid.SetRow(rect, pageRow);
                     Grid.SetColumn(rect, iPageInZone % 4 + 1);
                     PagesGrid.Children.Add(rect);

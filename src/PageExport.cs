@@ -116,7 +116,7 @@ namespace WelbeVel {
                 }
                 // S3 records carry a 4-byte address, so 5 is subtracted from the count byte (4
                 // address plus 1 checksum).
-                int s19LineDataByteLen = Convert.ToInt32(line.Substring(2, 2), 16) - 5;
+                int s37LineDataByteLen = Convert.ToInt32(line.Substring(2, 2), 16) - 5;
                 uint datAddr = Convert.ToUInt32(line.Substring(4, 8), 16);
                 if (!firstLine || datAddr < minAddress) {
                     firstLine = true;
@@ -126,13 +126,13 @@ namespace WelbeVel {
                 }
                 // Expected length is 6 (type, count, checksum) plus 8 address chars plus 2 per
                 // data byte; 32 data bytes give 78 characters.
-                if (line.Trim().Length != s19LineDataByteLen * 2 + 6 + 8) {
-                    string s = string.Format("s37 file, count {0}, wrong, line.Length={1}: line={2}", s19LineDataByteLen, line.Length, line);
+                if (line.Trim().Length != s37LineDataByteLen * 2 + 6 + 8) {
+                    string s = string.Format("s37 file, count {0}, wrong, line.Length={1}: line={2}", s37LineDataByteLen, line.Length, line);
                     msg(s);
                     throw new Exception(s);
                 }
-                byte[] byteList = new byte[s19LineDataByteLen];
-                for (int j = 0; j < s19LineDataByteLen; j++) {
+                byte[] byteList = new byte[s37LineDataByteLen];
+                for (int j = 0; j < s37LineDataByteLen; j++) {
                     byteList[j] = ((byte)Convert.ToUInt16(line.Substring(j * 2 + 12, 2), 16));
                 }
                 dataDict[datAddr] = byteList;
@@ -285,7 +285,7 @@ namespace WelbeVel {
             Dictionary<uint, byte[]> dataDict = new Dictionary<uint, byte[]>();
             uint minAddr = 0;
             bool firstLine = false;
-            var UintaddrHigh16 = 0u;
+            var addrHigh16 = 0u;
             string[] allLines = File.ReadAllLines(fileName);
             int lastLineIndex = allLines.Length;
             for (int i = allLines.Length - 1; i >= 0; i--) {
@@ -320,13 +320,13 @@ namespace WelbeVel {
                         if (line.Length == 15 && line.Substring(0, 9) == ":02000004") {
                             // Type 04 sets the upper 16 bits of later data addresses;
                             // ":020000040800..." makes the base 0x08000000.
-                            UintaddrHigh16 = Convert.ToUInt32(line.Substring(9, 4), 16) << 16;
+                            addrHigh16 = Convert.ToUInt32(line.Substring(9, 4), 16) << 16;
 
                         }
                         else if (line.Length == 15 && line.Substring(0, 9) == ":02000002") {
                             // Type 02 sets the base to the segment times 16, replacing the
                             // current high part.
-                            UintaddrHigh16 = Convert.ToUInt32(line.Substring(9, 4), 16) * 16;
+                            addrHigh16 = Convert.ToUInt32(line.Substring(9, 4), 16) * 16;
 
                         }
                         else {
@@ -335,10 +335,10 @@ namespace WelbeVel {
                             // loaded so far.
                             if (checkHexChecksum(line)) {
                                 int lineDataByteLenNum = Convert.ToInt32(line.Substring(1, 2), 16);
-                                uint datAddr = Convert.ToUInt32(line.Substring(3, 4), 16) + UintaddrHigh16;
+                                uint datAddr = Convert.ToUInt32(line.Substring(3, 4), 16) + addrHigh16;
                                 if (!firstLine || datAddr < minAddr) {
                                     firstLine = true;
-                                    minAddr = datAddr; ;
+                                    minAddr = datAddr;
                                 }
                                 // Length rule: ':' plus count, address, type and checksum (10
                                 // chars) plus... counted as 11 with the colon, plus 2 per data
@@ -373,11 +373,11 @@ namespace WelbeVel {
         public static string hex386Str(uint uintStartAddr) {
             // 获取 addrHigh16
             // 获取 checksum
-            uint checkCompleted = (uintStartAddr >> 24) & 0xff;
-            uint checkReminder = (uintStartAddr >> 16) & 0xff;
+            uint addrByte3 = (uintStartAddr >> 24) & 0xff;
+            uint addrByte2 = (uintStartAddr >> 16) & 0xff;
             // Extended linear address record for the upper 16 bits; checksum is 0x100 minus (2 + 4
             // + both bytes), so 0x0800 gives ":020000040800F2".
-            return ":02000004" + checkCompleted.ToString("X2") + checkReminder.ToString("X2") + (((0x100 - ((6 + checkCompleted + checkReminder) & 0xFF)) & 0xFF).ToString("X2")) + "\n";
+            return ":02000004" + addrByte3.ToString("X2") + addrByte2.ToString("X2") + (((0x100 - ((6 + addrByte3 + addrByte2) & 0xFF)) & 0xFF).ToString("X2")) + "\n";
         }
 
         public static int saveBytesAsHex(string fileName, byte[] bytesData, byte[] startAddr) {
@@ -466,15 +466,15 @@ namespace WelbeVel {
             // range because getHexContent splits at 64 KB boundaries.
             for (uint pos = 0; pos < bytesData.Length; pos += 16) {
                 uint lineCheckSum = 0;
-                uint LineDataSize = Math.Min(16, (uint)bytesData.Length - pos);
+                uint lineDataSize = Math.Min(16, (uint)bytesData.Length - pos);
                 uint addr1 = ((pos + addrLower) >> 8) & 0xFF;
                 uint addr2 = (pos + addrLower) & 0xFF;
-                resStr += ":" + LineDataSize.ToString("X2") + addr1.ToString("X2") + addr2.ToString("X2") + "00";
-                lineCheckSum += LineDataSize;
+                resStr += ":" + lineDataSize.ToString("X2") + addr1.ToString("X2") + addr2.ToString("X2") + "00";
+                lineCheckSum += lineDataSize;
                 lineCheckSum += addr1;
                 lineCheckSum += addr2;
 
-                for (uint i = pos; i < pos + LineDataSize; i++) {
+                for (uint i = pos; i < pos + lineDataSize; i++) {
                     resStr += bytesData[i].ToString("X2");
                     lineCheckSum += bytesData[i];
                 }
@@ -492,8 +492,7 @@ namespace WelbeVel {
         }
 
         public static uint toAddr32(byte[] byteAddr) {
-            uint intAddr = (((uint)byteAddr[0]) << 24) + (((uint)byteAddr[1]) << 16) + (((uint)byteAddr[2]) << 8) + (uint)byteAddr[3];
-            return intAddr;
+            return (((uint)byteAddr[0]) << 24) + (((uint)byteAddr[1]) << 16) + (((uint)byteAddr[2]) << 8) + (uint)byteAddr[3];
 
         }
 
@@ -539,16 +538,16 @@ namespace WelbeVel {
                 msg("文件 " + fileName + " 不存在.");
                 return;
             }
-            MainWindow win0 = (MainWindow)Application.Current.MainWindow;
+            MainWindow mainWin = (MainWindow)Application.Current.MainWindow;
 
             WinBinary win = new WinBinary(fileName);
             // A file that yields no data opens no window.
             if (win.getDataDictContentLength() == 0) {
                 return;
             }
-            win.Owner = win0;
-            win.Top = win0.Top + 60;
-            win.Left = win0.Left + 60;
+            win.Owner = mainWin;
+            win.Top = mainWin.Top + 60;
+            win.Left = mainWin.Left + 60;
             win.Show();
         }
 

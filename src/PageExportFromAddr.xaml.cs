@@ -52,17 +52,17 @@ namespace WelbeVel
         void btnChooseFile_click(object sender, RoutedEventArgs e)
         {
             string filter = "hex文件|*.hex|s19文件|*.s19|bin文件|*.bin|所有文件|*.*";
-            SaveFileDialog openFile = new SaveFileDialog()
+            SaveFileDialog dialog = new SaveFileDialog()
             {
                 FileName = SystemCfg.SampleExportFile,
                 InitialDirectory = SystemCfg.DialogInitDir,
                 Filter = filter,
             };
-            if (openFile.ShowDialog() != true) return;
+            if (dialog.ShowDialog() != true) return;
 
             // Stores the short form of the path. Export and view expand it again through
             // exportedFileFullPath.
-            tbFileName.Text = PageExport.exportedFileShortPath(openFile.FileName);
+            tbFileName.Text = PageExport.exportedFileShortPath(dialog.FileName);
         }
 
 
@@ -246,7 +246,7 @@ namespace WelbeVel
             }
             // Takes the first character's code as the state byte. Only its low two bits are used.
             byte readState = Convert.ToByte(readStateStr[0]);
-            readState = readState &= 0x03;
+            readState &= 0x03;
             if (readState == 0) return 0;
             if (readState == 1) return 1;
             // Values 2 and 3 both count as full protection.

@@ -151,15 +151,15 @@ namespace WelbeVel {
                 var b = Util.uint2X9(begin, true);
                 var e = Util.uint2X9(end - 1, true);
 
-                var tb7 = new TextBlock {
+                var zoneText = new TextBlock {
                     Text = $"区{zone}(页{zone * pagesPerZone}~{(zone + 1) * pagesPerZone - 1})" + ": " + b + " ~ " + e,
                     Margin = new Thickness(0, 2, 0, 0),
                     Height = 25,
                     Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#f8f8f8"))
                 };
-                Grid.SetRow(tb7, zone + 1);
-                Grid.SetColumn(tb7, 2);
-                ZonePageGrid.Children.Add(tb7);
+                Grid.SetRow(zoneText, zone + 1);
+                Grid.SetColumn(zoneText, 2);
+                ZonePageGrid.Children.Add(zoneText);
             }
 
             // Spacer row placed after the last zone row, at index zoneCount + 1.
@@ -297,7 +297,7 @@ namespace WelbeVel {
             // Runs on a worker thread because the sequence sleeps twice for ResetWaitSeconds,
             // which would freeze the UI. The status bar is given 2 × ResetWaitSeconds to cover
             // both waits.
-            var td = new Thread(this.ThreadedEnableReadProtect);
+            var td = new Thread(this.ThreadedRemoveReadProtect);
             td.Start();
 
             var mw = (MainWindow)Application.Current.MainWindow;
@@ -315,7 +315,7 @@ namespace WelbeVel {
         ///     6. 发送 enterBootMode
         ///     这样后，芯片的读保护才 evaluated to level 0，才能对其进行编程。
         /// </summary>
-        private void ThreadedEnableReadProtect() {
+        private void ThreadedRemoveReadProtect() {
             // Each step runs only if the previous one succeeded. Any timeout, wrong reply or
             // failure to re-enter boot mode stops the sequence with a message, leaving the chip
             // where that step left it.
@@ -538,10 +538,10 @@ namespace WelbeVel {
             if (rst == "yy") {
                 mw.statusBarShowDuration(SystemCfg.ResetWaitSeconds * 0.5, "");
 
-                var m_Thread = new Thread(() => {
+                var switchThread = new Thread(() => {
                     ThreadedSwitchWriteProtect(lockZones);
                 });
-                m_Thread.Start();
+                switchThread.Start();
             }
             else {
                 Util.msg("下发移除所有写保护命令失败: 0x " + Util.str2HexStr(rst), "提示", MessageBoxButton.OK);

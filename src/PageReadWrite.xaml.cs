@@ -180,20 +180,20 @@ namespace WelbeVel
             byte[] dataToCmp = Util.hexStr2ByteArray(writeMemoryData.Text);
             // The four address bytes are read back as big-endian to get the numeric address used
             // for the zone and page lookups.
-            uint u32 = Util.fourBytes2Uint(startAddr, Endian.Big);
+            uint addr = Util.fourBytes2Uint(startAddr, Endian.Big);
 
             ma.getWriteProtectZones();
-            if (ma.dataInWriteProtectedZones(u32, dataToCmp.Length))
+            if (ma.dataInWriteProtectedZones(addr, dataToCmp.Length))
             {
                 Util.msg("数据在写保护区！无法完成任务.", "提示", MessageBoxButton.OK);
                 return;
             }
             // Every flash page touched by the range is erased before the write. Convert.ToByte
             // throws for a page index above 255.
-            List<int> pages = ma.getDataInFlashPages(u32, dataToCmp.Length);
+            List<int> pages = ma.getDataInFlashPages(addr, dataToCmp.Length);
             ma.eraseFlashPages(pages.Select(n => Convert.ToByte(n)).ToArray());
 
-            ma.writeMemoryOneCmd(u32, dataToCmp);
+            ma.writeMemoryOneCmd(addr, dataToCmp);
             if (ma.spChat.ReadTimedOut)
             {
                 Util.msg("操作超时", "提示", MessageBoxButton.OK);
@@ -221,7 +221,7 @@ namespace WelbeVel
                 if (ma.optionByteCount < 256)
                     readMemoryCount.Text = ma.optionByteCount.ToString();
                 btnWriteToOption.IsEnabled = true;
-                btnRCEW.IsEnabled = false;
+                btnEraseThenWrite.IsEnabled = false;
                 btnDirectWrite.IsEnabled = false;
 
             }
@@ -232,15 +232,15 @@ namespace WelbeVel
                 writeMemoryStartAddr.Text = x;
                 readMemoryCount.Text = "12";
                 btnWriteToOption.IsEnabled = false;
-                btnRCEW.IsEnabled = true;
+                btnEraseThenWrite.IsEnabled = true;
                 btnDirectWrite.IsEnabled = true;
             }
         }
 
         private void tbGotFocus(object sender, RoutedEventArgs e)
         {
-            TextBox tebox = (TextBox)sender;
-            tebox.Text = tebox.Text.Replace(" ", "").Replace("_", "");
+            TextBox textBox = (TextBox)sender;
+            textBox.Text = textBox.Text.Replace(" ", "").Replace("_", "");
         }
 
         /// <summary>
@@ -249,9 +249,9 @@ namespace WelbeVel
         /// </summary>
         private void tbLostFocus(object sender, RoutedEventArgs e)
         {
-            TextBox tebox = (TextBox)sender;
-            if (tebox.Text.Length == 8)
-                tebox.Text = tebox.Text.Substring(0, 4) + "_" + tebox.Text.Substring(4, 4);
+            TextBox textBox = (TextBox)sender;
+            if (textBox.Text.Length == 8)
+                textBox.Text = textBox.Text.Substring(0, 4) + "_" + textBox.Text.Substring(4, 4);
         }
 
     }
@@ -566,12 +566,12 @@ namespace WelbeVel
                     sPort.DiscardInBuffer();
                 return;
             }
-            SerialPort spx = (SerialPort)sender;
+            SerialPort port = (SerialPort)sender;
             try
             {
                 // InStr holds only the latest chunk, while InBytes accumulates everything since
                 // the last clear; InBytes is locked, as the sending thread clears and copies it.
-                InStr = spx.ReadExisting();
+                InStr = port.ReadExisting();
                 lock (InBytes) InBytes.AddRange(System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(InStr));
             }
             catch {
@@ -632,7 +632,7 @@ namespace WelbeVel
             catch
             {
                 Console.WriteLine("Send error\n\r建议一: 请重新插拔USB串口, 检查是否被其他软件占用");
-            };
+            }
             return 0;
         }
 

@@ -17,10 +17,10 @@ namespace WelbeVel
 
         private void navigateToHtmFile(string htmFile)
         {
-            string BaseDir = AppDomain.CurrentDomain.BaseDirectory.Replace("\\", "/");
-            var baseUrl = "file:///" + BaseDir;
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory.Replace("\\", "/");
+            var baseUrl = "file:///" + baseDir;
 
-            var htmContent = File.ReadAllText(BaseDir + htmFile, Encoding.GetEncoding("UTF-8"));
+            var htmContent = File.ReadAllText(baseDir + htmFile, Encoding.GetEncoding("UTF-8"));
             // The page uses the BASE_DIR placeholder so its relative resources resolve to file
             // URLs under the install folder.
             htmContent = htmContent.Replace("BASE_DIR", baseUrl);
