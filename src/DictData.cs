@@ -81,7 +81,7 @@ namespace WelbeVel
                 // past 4 GB.
                 if (startAddr + hexBytes.Length > 0xffffffff)
                 {
-                    Util.msg("起始地址 + 数据长度 > 0xFFFFFFFF (4GB), 无法保存为S38", "提示", MessageBoxButton.OK);
+                    Util.msg("起始地址 + 数据长度 > 0xFFFFFFFF (4GB), 无法保存为S37", "提示", MessageBoxButton.OK);
                     return;
                 }
 

@@ -221,7 +221,7 @@ namespace WelbeVel {
             // Adding a uint and an int promotes to long, so this sum can exceed 0xFFFFFFFF without
             // wrapping.
             if ((startAddrNum + bytesData.Length) > 0xFFFFFFFF) {
-                msg("起始地址 + 数据长度 > 0xFFFFFFFF (4GB), 无法保存为S38");
+                msg("起始地址 + 数据长度 > 0xFFFFFFFF (4GB), 无法保存为S37");
                 return 0;
             }
             Dictionary<uint, byte[]> dataDict = clean4FF(bytesData, startAddrNum);
