@@ -166,8 +166,7 @@ namespace WelbeVel {
                 return 0;
             }
 
-            int mcuId = (id16bitsStr[1] << 8) + id16bitsStr[2];
-            return mcuId;
+            return (id16bitsStr[1] << 8) + id16bitsStr[2];
         }
 
         /// <summary>

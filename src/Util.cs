@@ -25,7 +25,7 @@ namespace WelbeVel
                 byte b = (byte)c;
                 list.Add(b.ToString("X2"));
             }
-            return string.Join(" ", new string[] { string.Join(" ", list) });
+            return string.Join(" ", list);
         }
         public static string bytes2HexStr(byte[] bytes)
         {

@@ -112,8 +112,6 @@ namespace WelbeVel
                 mainWin.StatusBarMcuProductId.Text = "";
                 mainWin.StatusBarArmCore.Text = "";
                 btnConnDisconn.Content = "连 接";
-                mainWin.StatusBarMcuProductId.Text = "";
-                mainWin.StatusBarArmCore.Text = "";
             }
         }
 
