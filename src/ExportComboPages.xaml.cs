@@ -94,12 +94,7 @@ namespace WelbeVel
                     if (ma.ReadError)
                     {
                         // 在这里 InvokeRequired 总是为 false ? 不能在这里弹出消息窗口
-                        Application.Current.Dispatcher.Invoke(() =>
-                        {
-                            mainWin.statusProgressBar.Value = 0;
-                            mainWin.tbTaskName.Text = "";
-                            mainWin.HideShowMenu(true);
-                        });
+                        Application.Current.Dispatcher.Invoke(mainWin.endTask);
                         return;
                     }
                     // Later pages overwrite earlier ones at the same key.
@@ -108,21 +103,17 @@ namespace WelbeVel
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var mainWindow = (MainWindow)Application.Current.MainWindow;
                     // Option bytes are read on the UI thread because the checkbox can only be
                     // accessed there, so the UI waits during that read.
                     if (cbOption.IsChecked == true)
                     {
-                        mainWindow.statusProgressBar.Value = 99;
+                        mainWin.statusProgressBar.Value = 99;
                         dictData[ma.chipCfg.option[0]] = rbf.readBlockFlash(Util.uint2AddrFourBytes(ma.chipCfg.option[0]), ma.optionByteCount, 0, 0, true);
                     }
 
                     saveDictData(dictData);
 
-                    mainWindow.statusProgressBar.Value = 0;
-                    mainWindow.tbTaskName.Text = "";
-
-                    mainWin.HideShowMenu(true);
+                    mainWin.endTask();
                 });
             });
         }

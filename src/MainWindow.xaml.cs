@@ -359,6 +359,16 @@ namespace WelbeVel
         }
 
         /// <summary>
+        /// Ends a chip task: clears the progress bar and task name and shows the menu again.
+        /// </summary>
+        public void endTask()
+        {
+            statusProgressBar.Value = 0;
+            tbTaskName.Text = "";
+            HideShowMenu(true);
+        }
+
+        /// <summary>
         /// Every major menu is disabled first, then re-enabled only when the port is open and a
         /// chip id has been read. In read protection only the protect menu comes back, and the
         /// action button and serial menu are left unchanged.

@@ -460,12 +460,7 @@ namespace WelbeVel {
 
                         if (!writeMemoryOneCmd(newAddr, newData.ToArray())) {
                             Util.msg("在地址0x" + Util.uint2HexStr(newAddr) + string.Format("写入{0}字节出错。原因待查.", SystemCfg.BytesPerCmd), "提示");
-                            Application.Current.Dispatcher.Invoke(() => {
-                                MainWindow window = (MainWindow)(Application.Current.MainWindow);
-                                window.statusProgressBar.Value = 0;
-                                window.tbTaskName.Text = "";
-                                mainWin.HideShowMenu(true);
-                            });
+                            Application.Current.Dispatcher.Invoke(mainWin.endTask);
                             return;
                         }
                         Application.Current.Dispatcher.Invoke(() => {
@@ -561,10 +556,7 @@ namespace WelbeVel {
                     }
 
                     Application.Current.Dispatcher.Invoke(() => {
-                        MainWindow window = (MainWindow)(Application.Current.MainWindow);
-                        window.statusProgressBar.Value = 0;
-                        window.tbTaskName.Text = "";
-                        mainWin.HideShowMenu(true);
+                        mainWin.endTask();
 
                         if (wrongAddrList.Count == 0) {
                             Util.msg(string.Format("恭喜, {0}次写入的数据, 与再读出, 完全相同.\n\n", nGood) +

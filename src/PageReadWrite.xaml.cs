@@ -378,12 +378,7 @@ namespace WelbeVel
                     if (ma.ReadError)
                     {
                         // The read error was shown by readMemory; the task ends with nothing saved.
-                        Application.Current.Dispatcher.Invoke(() =>
-                        {
-                            mainWin.statusProgressBar.Value = 0;
-                            mainWin.tbTaskName.Text = "";
-                            mainWin.HideShowMenu(true);
-                        });
+                        Application.Current.Dispatcher.Invoke(mainWin.endTask);
                         return;
                     }
                     strList.Add(s);
@@ -400,10 +395,7 @@ namespace WelbeVel
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     saveExportData(data);
-                    MainWindow mw = ((MainWindow)Application.Current.MainWindow);
-                    mw.statusProgressBar.Value = 0;
-                    mw.tbTaskName.Text = "";
-                    mainWin.HideShowMenu(true);
+                    mainWin.endTask();
                 });
             });
         }
